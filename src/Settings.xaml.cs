@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Windows.Resources;
-using WPFShellScope;
 
 namespace WindowsPhotoGalery
 {
