@@ -149,7 +149,6 @@ namespace WindowsPhotoGalery
             bool playGif = AppSettings.AutoPlayGif &&
                 Path.GetExtension(path).Equals(".gif", StringComparison.OrdinalIgnoreCase);
 
-            gifPlayer.Stop();
             gifPlayer.Source = playGif ? new Uri(path) : null;
             gifPlayer.Visibility = playGif ? Visibility.Visible : Visibility.Collapsed;
             // Hidden, not collapsed: the still image keeps its place, which the crop maps from.
@@ -238,8 +237,9 @@ namespace WindowsPhotoGalery
                 return;
             }
 
-            FillProperties();
+            // Visible first: SetRating finds its stars in the applied templates.
             propertiesPanel.Visibility = Visibility.Visible;
+            FillProperties();
         }
 
         private void FillProperties()
