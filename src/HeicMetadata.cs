@@ -2,10 +2,11 @@
  * Writes a star rating into an image file's metadata in place through the Windows Imaging
  * Component's fast metadata encoder, without re-encoding the pixels. Both public methods follow
  * one chain: they create the imaging factory, open a read-write decoder on the file and take frame
- * 0. They then get a fast metadata encoder and its query writer, set one IFD entry from an
- * unmanaged PROPVARIANT, and call Commit. SetRating reports only success or failure, while
- * TestFastMetadataEncoder writes a fixed rating and returns text naming the last step reached or
- * the error. Every COM object is released in reverse order in a finally block.
+ * 0. They then get a fast metadata encoder and its query writer, set the rating's IFD entry (and,
+ * in SetRating, the rating percent's) from an unmanaged PROPVARIANT, and call Commit. SetRating
+ * reports only success or failure, while TestFastMetadataEncoder writes a fixed rating and returns
+ * text naming the last step reached or the error. Every COM object is released in reverse order
+ * in a finally block.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -458,15 +459,15 @@ namespace WindowsPhotoGalery
 
                 PROPVARIANT percentVar = new PROPVARIANT();
                 percentVar.vt = VT_UI2;
-                percentVar.uiVal = 50;
+                percentVar.uiVal = (ushort)(rating == 1 ? 1 : rating == 5 ? 99 : (rating - 1) * 25);
 
                 IntPtr pvPercent = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(PROPVARIANT)));
                 try
                 {
                     Marshal.StructureToPtr(percentVar, pvPercent, false);
-                    writer.SetMetadataByName("/ifd/{ushort=18246}", pv);
+                    writer.SetMetadataByName("/ifd/{ushort=18249}", pvPercent);
 
-                    // Writes the staged value into the file; if this throws, the outer catch
+                    // Writes the staged values into the file; if this throws, the outer catch
                     // returns false.
                     encoder.Commit();
                 }
