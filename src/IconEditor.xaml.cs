@@ -64,6 +64,8 @@ namespace WindowsPhotoGalery
         {
             if (selectedFile == null) return;
             selectedFileName = selectedFile;
+            foreach (ListBoxItemsData item in lbxIcons.Items)
+                if (item.bmps != null) item.bmps.Dispose();
             lbxIcons.Items.Clear();
             string extension = Path.GetExtension(selectedFile).ToLowerInvariant();
             if (extension == ".ico")
