@@ -76,6 +76,7 @@ namespace WindowsPhotoGalery
                 BitmapCacheOption.OnLoad);
 
             bestFrame = decoder.Frames.OrderByDescending(frame => frame.PixelWidth).First();
+            sri.Stream.Dispose();
             Icon = bestFrame;
         }
 

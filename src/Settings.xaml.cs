@@ -128,6 +128,7 @@ namespace WindowsPhotoGalery
             {
                 selectedFrame = decoder.Frames[0];
             }
+            sri.Stream.Dispose();
             return selectedFrame;
         }
         private bool IsAssociatedWithUs(string extension)
@@ -716,6 +717,10 @@ namespace WindowsPhotoGalery
                         MessageBoxImage.Error);
                     return;
                 }
+
+                RemoveOpenWithProgId(
+                    extension,
+                    selectedType.ProgId);
             }
 
             associatedFileType.Items.Remove(selectedType);
