@@ -383,9 +383,8 @@ namespace WindowsPhotoGalery
 
                 // GENERIC_READ | GENERIC_WRITE
                 uint desiredAccess =
-                    (uint)
-                    (GENERIC_READ |
-                    GENERIC_WRITE);
+                    GENERIC_READ |
+                    GENERIC_WRITE;
 
                 // Signals failure by throwing, for example when the file cannot be opened or
                 // decoded, so the null check after it only guards an empty result.
