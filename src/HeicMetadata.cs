@@ -431,11 +431,11 @@ namespace WindowsPhotoGalery
 
                 // The rating is packed as VT_UI2, so a 4-star rating is written as the 16-bit
                 // value 4.
-                PROPVARIANT pv1 =
+                PROPVARIANT ratingVar =
                     new PROPVARIANT();
 
-                pv1.vt = VT_UI2;
-                pv1.uiVal =
+                ratingVar.vt = VT_UI2;
+                ratingVar.uiVal =
                     (ushort)rating;
 
                 // StructureToPtr copies the struct into the fresh buffer. false is passed because
@@ -446,7 +446,7 @@ namespace WindowsPhotoGalery
                             typeof(PROPVARIANT)));
 
                 Marshal.StructureToPtr(
-                    pv1,
+                    ratingVar,
                     pv,
                     false);
 
