@@ -13,10 +13,10 @@ namespace WindowsPhotoGalery
         {
             InitializeComponent();
             // Handled after the window handle exists.
-            SourceInitialized += SettingsWindow_SourceInitialized;
+            SourceInitialized += CropPreviewWindow_SourceInitialized;
         }
 
-        private void SettingsWindow_SourceInitialized(object sender, System.EventArgs e)
+        private void CropPreviewWindow_SourceInitialized(object sender, System.EventArgs e)
         {
             AeroBorderFix.Apply(this, applyTint: true);
         }
