@@ -190,10 +190,8 @@ namespace WindowsPhotoGalery
 
             AppSettings.AutoFit =
      autoFitCheckBox.IsChecked == true;
-            int value =
+            AppSettings.ProgramIcon =
             VistaIconBt.IsChecked == true ? 1 : 0;
-
-            AppSettings.ProgramIcon = value;
         }
         private void LoadFileTypes()
         {
